@@ -14,7 +14,7 @@ public sealed class TrayIcon : IDisposable
     /// <summary>
     /// Only "en" and "nn" pass through; anything else, including null or "EN", becomes "nb".
     /// </summary>
-    public static string ParseLang(string lang) => lang is "en" or "nn" ? lang : "nb";
+    public static string ParseLang(string? lang) => lang is "en" or "nn" ? lang : "nb";
 
     public TrayIcon(Action open, Action settings, Action quit,
         Func<string> language)

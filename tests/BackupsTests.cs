@@ -1,4 +1,3 @@
-using System.Text;
 using Xunit;
 
 namespace SydaZa.Tests;
@@ -23,7 +22,7 @@ public sealed class BackupsTests : IDisposable
 
         Backups.Write(_dir, """{"app":"sydaza","n":2}""", morning.AddHours(10), "not ours");
         Assert.Equal([path], Directory.GetFiles(_dir));
-        Assert.Equal("""{"app":"sydaza","n":2}""", File.ReadAllText(path, Encoding.UTF8));
+        Assert.Equal("""{"app":"sydaza","n":2}""", File.ReadAllText(path));
     }
 
     [Theory]

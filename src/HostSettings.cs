@@ -8,7 +8,7 @@ namespace SydaZa;
 // kept apart from the game's own storage.
 internal static class HostSettings
 {
-    private static readonly string File_ = Path.Combine(
+    private static readonly string SettingsFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "SydaZa", "host.json");
     private static readonly object Lock = new();
@@ -23,8 +23,8 @@ internal static class HostSettings
     {
         try
         {
-            return File.Exists(File_)
-                ? JsonSerializer.Deserialize<Data>(File.ReadAllText(File_)) ?? new()
+            return File.Exists(SettingsFile)
+                ? JsonSerializer.Deserialize<Data>(File.ReadAllText(SettingsFile)) ?? new()
                 : new();
         }
         catch { return new(); }
@@ -40,8 +40,8 @@ internal static class HostSettings
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
-                File.WriteAllText(File_, JsonSerializer.Serialize(change(Load())));
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+                File.WriteAllText(SettingsFile, JsonSerializer.Serialize(change(Load())));
                 return true;
             }
             catch { return false; }

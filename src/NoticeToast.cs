@@ -115,7 +115,7 @@ public static class NoticeToast
         // Only cards that carry CardParts in Tag are repainted, because PaintCard relies on that
         // Tag being set.
         foreach (var child in _cards.Children)
-            if (child is Border card && ((FrameworkElement)card).Tag is CardParts) PaintCard(card);
+            if (child is Border card && card.Tag is CardParts) PaintCard(card);
     }
 
     private static bool Animate => SystemParameters.ClientAreaAnimation;
@@ -333,11 +333,11 @@ public static class NoticeToast
                 Remove(el);
                 return;
             }
-            var out_ = new DoubleAnimation(0, TimeSpan.FromMilliseconds(250));
+            var fadeOut = new DoubleAnimation(0, TimeSpan.FromMilliseconds(250));
             // Remove only runs after the fade completes, so the card leaves the layout at zero
             // opacity and nothing jumps while it is still visible.
-            out_.Completed += (_, _) => Remove(el);
-            el.BeginAnimation(UIElement.OpacityProperty, out_);
+            fadeOut.Completed += (_, _) => Remove(el);
+            el.BeginAnimation(UIElement.OpacityProperty, fadeOut);
         };
         t.Start();
     }

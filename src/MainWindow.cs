@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         Loaded += (_, _) => { if (!_initStarted) _ = InitWebAsync(); };
     }
 
-    private System.Windows.WindowState? _stateOnShow;   // Restored when the window is shown again.
+    private WindowState? _stateOnShow;   // Restored when the window is shown again.
     private bool _startPending;                 // Hidden until the first paint, so nothing flashes.
     private bool _shownByUser;
 
@@ -288,11 +288,11 @@ public partial class MainWindow : Window
                 {
                     var id = noticeId.GetString()!;
                     // The page composes the text; the host just carries it.
-                    static string Field(string name, ref JsonElement n) =>
+                    static string Field(string name, JsonElement n) =>
                         n.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-                    NoticeToast.Show(Field("title", ref n), Field("body", ref n),
+                    NoticeToast.Show(Field("title", n), Field("body", n),
                         () => { ShowFromTray(); PostOpenNotice(id); },
-                        NoticeToast.ParseCorner(Field("corner", ref n)));
+                        NoticeToast.ParseCorner(Field("corner", n)));
                 }
                 if (root.TryGetProperty("backup", out var b) && b.ValueKind == JsonValueKind.Object
                     && b.TryGetProperty("json", out var bj) && bj.ValueKind == JsonValueKind.String)
